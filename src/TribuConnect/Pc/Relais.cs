@@ -35,7 +35,7 @@ public sealed class Relais
 			while (true)
 			{
 				var r = await ws.ReceiveAsync(tampon, fin);
-				if (r.MessageType == WebSocketMessageType.Close) break;
+				if (r.MessageType == WebSocketMessageType.Close) { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, fin); break; }
 				message.Write(tampon, 0, r.Count);
 				if (!r.EndOfMessage) continue;
 				if (autre.TryGetValue(type, out var destination) && destination.State == WebSocketState.Open)
