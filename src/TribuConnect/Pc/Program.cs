@@ -9,7 +9,7 @@ static class Program
 	static void Main()
 	{
 		ApplicationConfiguration.Initialize();
-		var donnees = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TribuConnect");
+		var donnees = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TribuConnect");
 		var etat = new Etat(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "Tribu Connect"), donnees);
 		// Le presse-papiers ne s'utilise que depuis le fil de l'interface
 		var ui = new WindowsFormsSynchronizationContext();
