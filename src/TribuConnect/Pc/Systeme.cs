@@ -10,6 +10,8 @@ using System.Windows.Forms;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+using System.Security.Principal;
 using Drawing = System.Drawing;
 using Drawing2D = System.Drawing.Drawing2D;
 using Imaging = System.Drawing.Imaging;
@@ -31,6 +33,13 @@ static class Systeme
     /// exactement comme la combinaison, sans code PIN ni option supplémentaire.</summary>
     public static bool Verrouiller() => LockWorkStation();
 
+    [DllImport("kernel32.dll")]
+    private static extern uint WTSGetActiveConsoleSessionId();
+
+    /// <summary>Jeton de l'utilisateur d'une session : n'aboutit que sous SYSTEM (CommPC).</summary>
+    [DllImport("wtsapi32.dll", SetLastError = true)]
+    private static extern bool WTSQueryUserToken(uint session, out IntPtr jeton);
+
     /// <summary>Fond d'écran de la session active en JPEG réduit (640 px de large max). null si
     /// illisible (pas de session interactive ou image introuvable) → portail sans fond flouté.
     /// Le fichier est relu seulement quand il change : CommPC interroge Infos() toutes les 30 s.</summary>
@@ -38,12 +47,19 @@ static class Systeme
 
     public static byte[]? Fond()
     {
+        // Sous CommPC (SYSTEM), HKCU et AppData sont ceux de SYSTEM (clé vers C:\Windows\Web\Wallpaper\...) :
+        // on lit alors le profil et la clé de l'utilisateur de la console, par son SID.
+        string? sid = null;
+        if (OperatingSystem.IsWindows() && WTSQueryUserToken(WTSGetActiveConsoleSessionId(), out var jeton))
+            using (var h = new SafeAccessTokenHandle(jeton)) using (var id = new WindowsIdentity(jeton)) sid = id.User?.Value;
+        string? profil = sid is null ? null : Registry.GetValue(
+            $@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{sid}", "ProfileImagePath", null) as string;
+        // Le transcode de l'utilisateur passe d'abord (l'image d'origine recadrée sur l'écran).
         string transcode = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            profil is null ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) : Path.Combine(profil, "AppData", "Roaming"),
             "Microsoft", "Windows", "Themes", "TranscodedWallpaper");
-        // Sous CommPC (SYSTEM) la clé pointe vers C:\Windows\Web\Wallpaper\... → souvent illisible,
-        // d'où l'essai du transcode de l'utilisateur (l'image d'origine recortée sur l'écran).
-        string? original = Registry.GetValue(@"HKEY_CURRENT_USER\Control Panel\Desktop", "WallPaper", null) as string;
+        string? original = Registry.GetValue(
+            sid is null ? @"HKEY_CURRENT_USER\Control Panel\Desktop" : $@"HKEY_USERS\{sid}\Control Panel\Desktop", "WallPaper", null) as string;
         // The transcoded file is tried first. A missing registry value gives null, which the
         // IsNullOrEmpty check skips.
         foreach (string? chemin in new[] { transcode, original })
