@@ -161,6 +161,7 @@ public sealed class Serveur
         // Le port 0 laisse le système choisir ; sinon on essaie les ports suivants un à un.
         foreach (var p in port == 0 ? [port] : Enumerable.Range(port, essais))
         {
+            WebApplication a = null;
             try
             {
                 // A new application is built on each attempt because a built host cannot be
@@ -176,7 +177,7 @@ public sealed class Serveur
 
                 // Routes are installed before StartAsync so no request arrives while the app has
                 // no endpoints.
-                var a = builder.Build();
+                a = builder.Build();
                 Routes(a);
                 await a.StartAsync();
                 app = a;
@@ -185,7 +186,8 @@ public sealed class Serveur
                 Port = new Uri(a.Urls.First().Replace("0.0.0.0", "127.0.0.1").Replace("[::]", "127.0.0.1")).Port;
                 return;
             }
-            catch (IOException e) { dernier = e; }
+            // L'application qui n'a pas pu écouter est libérée avant l'essai suivant.
+            catch (IOException e) { dernier = e; if (a is not null) await a.DisposeAsync(); }
         }
         throw new IOException($"Aucun port libre à partir de {port}.", dernier);
     }
