@@ -157,7 +157,7 @@ public sealed class Etat
 		foreach (var e in retires)
 			if (e.Sens == "tel" && e.Chemin?.StartsWith(Sortie, StringComparison.OrdinalIgnoreCase) == true)
 				try { File.Delete(e.Chemin); }
-				catch (Exception x2) when (x2 is IOException or UnauthorizedAccessException) { }
+				catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
 		return retires.Count;
 	}
 

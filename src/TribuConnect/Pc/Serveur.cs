@@ -348,7 +348,7 @@ public sealed class Serveur
             if (element is null || element.Type != "fichier" || !File.Exists(element.Chemin)) return Erreur(404, "Ce fichier n'existe plus.");
             // "afficher": true reveals the file in its folder; otherwise it opens with its default
             // program.
-            if (corps.Value.TryGetProperty("afficher", out var segmentFini) && segmentFini.ValueKind == JsonValueKind.True)
+            if (corps.Value.TryGetProperty("afficher", out var afficher) && afficher.ValueKind == JsonValueKind.True)
                 Outils.AfficherDansDossier(element.Chemin);
             else
                 Outils.Ouvrir(element.Chemin);
