@@ -1,5 +1,3 @@
-using TribuConnect.Pc;
-
 static class ApplicationConfiguration
 {
     public static void Initialize()
