@@ -51,7 +51,7 @@ static class Systeme
         // on lit alors le profil et la clé de l'utilisateur de la console, par son SID.
         string? sid = null;
         if (OperatingSystem.IsWindows() && WTSQueryUserToken(WTSGetActiveConsoleSessionId(), out var jeton))
-            using (var h = new SafeAccessTokenHandle(jeton)) using (var id = new WindowsIdentity(jeton)) sid = id.User?.Value;
+            using (new SafeAccessTokenHandle(jeton)) using (var id = new WindowsIdentity(jeton)) sid = id.User?.Value;
         string? profil = sid is null ? null : Registry.GetValue(
             $@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{sid}", "ProfileImagePath", null) as string;
         // Le transcode de l'utilisateur passe d'abord (l'image d'origine recadrée sur l'écran).
